@@ -100,11 +100,11 @@ namespace ZenmeZa.Classes
                         // goes on the last page only.
                         appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(20, 10, 170, 40), numeropaginas, "Assinatura");
                     }
-                        appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+                        appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                         // Only the signer's own certificate is put in the chain. No CRL, OCSP or
                         // timestamp is added, and the size estimate is 0, so iText picks its
                         // default.
-                        MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.CMS);
+                        MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.Cms);
                 }
                 catch (Exception e)
                 {
@@ -278,14 +278,14 @@ namespace ZenmeZa.Classes
 
                         // Layer2Font sets how the appearance text is rendered, and the box is
                         // about 270 by 40 points. A larger font can overflow the box.
-                        appearance.Layer2Font = new Font(Font.FontFamily.HELVETICA, 7f);//NEVER CHANGE THIS FONT
+                        appearance.Layer2Font = new Font(Font.HELVETICA, 7f);//NEVER CHANGE THIS FONT
                         appearance.Layer2Text = apariencia.ToString();
                         // This block always goes on the last page, which is the inserted signature
                         // page when nova_pagina is set.
                         appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(larguraImg, (float)yAssinatura - alturaBloco, 290, (float)yAssinatura), numeropaginas, blockPageName);
                     }
-                    appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
-                    MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.CMS);
+                    appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
+                    MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.Cms);
                 }
                 catch (Exception e)
                 {
