@@ -13,6 +13,19 @@ namespace ZenmeZa
             "  assinar-certificado <usuario> <senha> <cnpj> <processo> <anexo> <arquivo.pfx> <senha-pfx> [chave]\n" +
             "  assinar-chave <usuario> <senha> <cnpj> <processo> <anexo> <chave>";
 
+        /// <summary>
+        /// O servidor SQL desta máquina, antes de qualquer classe do modelo ser criada.
+        /// </summary>
+        public static void ConfigurarServidor()
+        {
+            string servidor = Environment.GetEnvironmentVariable("SQL_SERVIDOR");
+            if (!string.IsNullOrEmpty(servidor))
+            {
+                Constants.sql_serv_prod = servidor;
+                Constants.sql_serv_desenv = servidor;
+            }
+        }
+
         public static int Main(string[] args)
         {
             int[] argumentos = { 3, 5, 8, 7 };
@@ -24,13 +37,7 @@ namespace ZenmeZa
             }
             try
             {
-                // O servidor SQL desta máquina, antes de qualquer classe do modelo ser criada.
-                string servidor = Environment.GetEnvironmentVariable("SQL_SERVIDOR");
-                if (!string.IsNullOrEmpty(servidor))
-                {
-                    Constants.sql_serv_prod = servidor;
-                    Constants.sql_serv_desenv = servidor;
-                }
+                ConfigurarServidor();
                 if (!Comandos.VerificarAtualizacao())
                 {
                     return 1;
