@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using iTextSharp.text.pdf;
 using Xunit;
@@ -72,6 +73,16 @@ namespace ZenmeZa.Tests
             Assert.True(leitor.AcroFields.VerifySignature(Assert.Single(leitor.AcroFields.GetSignatureNames())).Verify());
             Assert.True(new Anexos().CheckAssinaturaCertificado(EmpresaA, 101));
             Assert.Equal(true, Apoio.Sql(Bloqueio, EmpresaA, 101));
+        }
+
+        [Fact]
+        public void AssinarCertificado_ComAChaveQuandoAEmpresaAExige()
+        {
+            string[] argumentos = { "assinar-certificado", Alfa, "senha456", EmpresaB, "3001", "301", Apoio.CertificadoPfx(), "teste" };
+            Assert.Equal((1, "Chave de acesso inválida."), Saida(Apoio.Programa(argumentos)));
+
+            Assert.Equal(0, Apoio.Programa(argumentos.Concat(new[] { "678901" }).ToArray()).Item1);
+            Assert.True(new ChaveAcessoUsuario().GetChave(EmpresaB, Alfa, "678901").USU01_STATUS);
         }
 
         [Fact]

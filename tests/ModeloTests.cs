@@ -29,7 +29,7 @@ namespace ZenmeZa.Tests
         public void Empresas_UmaVezPorPoliticaEPorInteressado()
         {
             Assert.Equal(new[] { "SELVANOR COM", "SELVANOR IND" }, new Empresas().GetEmpresasPorUsuario("joao").Select(e => e.EMP_NOME_ABREV));
-            Assert.Equal(EmpresaA, Assert.Single(new Empresas().GetEmpresasPorInteressado(Alfa)).EMP_CNPJ);
+            Assert.Equal(new[] { EmpresaA, EmpresaB }, new Empresas().GetEmpresasPorInteressado(Alfa).Select(e => e.EMP_CNPJ));
             Assert.Empty(new Empresas().GetEmpresasPorUsuario(Alfa));
         }
 
