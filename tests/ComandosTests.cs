@@ -15,8 +15,6 @@ namespace ZenmeZa.Tests
     /// </summary>
     public class ComandosTests
     {
-        const string Bloqueio = "SELECT ANX01_BLOQUEIO FROM TB_ANX01_ANEXOS_RELACAO WHERE EMP_CNPJ = @p0 AND ANX_ID = @p1";
-
         static PdfReader LerDoS3(int anexo)
         {
             string caminho = AmazonS3.DownloadFile(Guid.NewGuid() + ".pdf", "anexos/" + EmpresaA + "/" + anexo + ".pdf");
@@ -28,8 +26,7 @@ namespace ZenmeZa.Tests
         [Fact]
         public void AtualizacaoObrigatoria_ImpedeOComando()
         {
-            Apoio.Sql("INSERT INTO TB_VER_VERSAO (SIS_CODIGO, VER_VERSAO, VER_DATA, VER_ATUALIZAR) VALUES (@p0, @p1, @p2, @p3)",
-                Constants.sis_codigo, "9.0.0", new DateTime(2026, 9, 1), 1);
+            Apoio.Sql(InserirVersao, Constants.sis_codigo, "9.0.0", new DateTime(2026, 9, 1), 1);
             try
             {
                 var (codigo, saida) = Apoio.Programa("empresas", "joao", "senha123");

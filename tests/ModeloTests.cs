@@ -12,6 +12,8 @@ namespace ZenmeZa.Tests
     public class ModeloTests
     {
         public const string EmpresaA = "12345678000195", EmpresaB = "98765432000110", Alfa = "11222333000181", Beta = "99888777000166";
+        public const string Bloqueio = "SELECT ANX01_BLOQUEIO FROM TB_ANX01_ANEXOS_RELACAO WHERE EMP_CNPJ = @p0 AND ANX_ID = @p1";
+        public const string InserirVersao = "INSERT INTO TB_VER_VERSAO (SIS_CODIGO, VER_VERSAO, VER_DATA, VER_ATUALIZAR) VALUES (@p0, @p1, @p2, @p3)";
 
         public ModeloTests()
         {
@@ -53,11 +55,10 @@ namespace ZenmeZa.Tests
         [Fact]
         public void BloquearAnexo_SoNoProcessoDoAnexo()
         {
-            const string bloqueio = "SELECT ANX01_BLOQUEIO FROM TB_ANX01_ANEXOS_RELACAO WHERE EMP_CNPJ = @p0 AND ANX_ID = @p1";
             new Anexos().BloquearAnexo(EmpresaA, 1001, 201);
-            Assert.NotEqual(true, Apoio.Sql(bloqueio, EmpresaA, 201));
+            Assert.NotEqual(true, Apoio.Sql(Bloqueio, EmpresaA, 201));
             new Anexos().BloquearAnexo(EmpresaA, 1002, 201);
-            Assert.Equal(true, Apoio.Sql(bloqueio, EmpresaA, 201));
+            Assert.Equal(true, Apoio.Sql(Bloqueio, EmpresaA, 201));
         }
 
         [Fact]
@@ -90,13 +91,12 @@ namespace ZenmeZa.Tests
         [Fact]
         public void CheckAtualizacao_NovaVersaoEAtualizacaoObrigatoria()
         {
-            const string inserir = "INSERT INTO TB_VER_VERSAO (SIS_CODIGO, VER_VERSAO, VER_DATA, VER_ATUALIZAR) VALUES (@p0, @p1, @p2, @p3)";
             Assert.Equal("N", new Sistema().CheckAtualizacao());
             try
             {
-                Apoio.Sql(inserir, Constants.sis_codigo, "2.5.0", new DateTime(2026, 6, 1), 0);
+                Apoio.Sql(InserirVersao, Constants.sis_codigo, "2.5.0", new DateTime(2026, 6, 1), 0);
                 Assert.Equal("S", new Sistema().CheckAtualizacao());
-                Apoio.Sql(inserir, Constants.sis_codigo, "2.6.0", new DateTime(2026, 9, 1), 1);
+                Apoio.Sql(InserirVersao, Constants.sis_codigo, "2.6.0", new DateTime(2026, 9, 1), 1);
                 Assert.Equal("O", new Sistema().CheckAtualizacao());
             }
             finally
