@@ -14,6 +14,7 @@ namespace ZenmeZa.Tests
         public const string EmpresaA = "12345678000195", EmpresaB = "98765432000110", Alfa = "11222333000181", Beta = "99888777000166";
         public const string Bloqueio = "SELECT ANX01_BLOQUEIO FROM TB_ANX01_ANEXOS_RELACAO WHERE EMP_CNPJ = @p0 AND ANX_ID = @p1";
         public const string InserirVersao = "INSERT INTO TB_VER_VERSAO (SIS_CODIGO, VER_VERSAO, VER_DATA, VER_ATUALIZAR) VALUES (@p0, @p1, @p2, @p3)";
+        const string AlterarVersao = "UPDATE TB_VER_VERSAO SET VER_DATA = @p0, VER_ATUALIZAR = @p1 WHERE VER_VERSAO = @p2";
 
         public ModeloTests()
         {
@@ -94,6 +95,9 @@ namespace ZenmeZa.Tests
             Assert.Equal("N", new Sistema().CheckAtualizacao());
             try
             {
+                // A versão local obrigatória, com milissegundos na data, não é mais nova que ela mesma.
+                Apoio.Sql(AlterarVersao, new DateTime(2026, 3, 1, 0, 0, 0, 500), 1, Constants.VersaoLocal);
+                Assert.Equal("N", new Sistema().CheckAtualizacao());
                 Apoio.Sql(InserirVersao, Constants.sis_codigo, "2.5.0", new DateTime(2026, 6, 1), 0);
                 Assert.Equal("S", new Sistema().CheckAtualizacao());
                 Apoio.Sql(InserirVersao, Constants.sis_codigo, "2.6.0", new DateTime(2026, 9, 1), 1);
@@ -102,6 +106,7 @@ namespace ZenmeZa.Tests
             finally
             {
                 Apoio.Sql("DELETE FROM TB_VER_VERSAO WHERE VER_VERSAO IN (@p0, @p1)", "2.5.0", "2.6.0");
+                Apoio.Sql(AlterarVersao, new DateTime(2026, 3, 1), 0, Constants.VersaoLocal);
             }
         }
     }

@@ -73,11 +73,11 @@ namespace ZenmeZa.Model
                 // current time count.
                 if(DataAtu.HasValue)
                 {
-                    queryAtu.Parameters.Add("@VER_DATA", System.Data.SqlDbType.DateTime).Value = String.Format("{0}", DataAtu);
+                    queryAtu.Parameters.Add("@VER_DATA", System.Data.SqlDbType.DateTime).Value = DataAtu.Value;
                 }
                 else
                 {
-                    queryAtu.Parameters.Add("@VER_DATA", System.Data.SqlDbType.DateTime).Value = String.Format("{0}", DateTime.Now);
+                    queryAtu.Parameters.Add("@VER_DATA", System.Data.SqlDbType.DateTime).Value = DateTime.Now;
                 }
                 // COUNT(*) always returns one int row, so the cast does not meet a null.
                 var numero = (int)queryAtu.ExecuteScalar();
