@@ -64,6 +64,10 @@ namespace ZenmeZa.Tests
 
             Assert.ThrowsAny<Exception>(() => iTextClass.SignPdfNovo(semChavePrivada, entrada, saida, null, true, false, 0, Anexo));
             Assert.False(File.Exists(saida));
+            // Com um logotipo que não é imagem, o erro é o do logotipo.
+            var erroLogo = Assert.Throws<Exception>(() => iTextClass.SignPdfNovo(Apoio.Certificado(), entrada, saida, Encoding.ASCII.GetBytes("sem imagem"), true, false, 0, Anexo));
+            Assert.Equal("The byte array is not a recognized imageformat.", erroLogo.Message);
+            Assert.False(File.Exists(saida));
 
             var erro = Assert.Throws<Exception>(() => iTextClass.SignPdfChaveNovo(entrada, saida, new byte[] { 1, 2, 3 }, true, false, 0,
                 new UsuariosViewModel(), Anexo, new ChaveAcessoUsuarioViewModel()));

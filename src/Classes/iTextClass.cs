@@ -108,6 +108,10 @@ namespace ZenmeZa.Classes
                 }
                 catch (Exception e)
                 {
+                    // The stamper is not closed, as that would try to finish the signature; the
+                    // file is closed so that it can be deleted.
+                    stamper = null;
+                    fout.Close();
                     File.Delete(outPdfFile);
                     // The error is rethrown as a plain Exception with the same message. Because of
                     // that, the outer catch below only sees a CryptographicException raised before
@@ -289,6 +293,10 @@ namespace ZenmeZa.Classes
                 }
                 catch (Exception e)
                 {
+                    // The stamper is not closed, as that would try to finish the signature; the
+                    // file is closed so that it can be deleted.
+                    stamper = null;
+                    fout.Close();
                     File.Delete(outPdfFile);
                     throw new Exception(e.Message);
                 }
