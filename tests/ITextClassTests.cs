@@ -41,6 +41,16 @@ namespace ZenmeZa.Tests
         }
 
         [Fact]
+        public void SignPdfNovo_NoDocumentoOSegundoAssinanteTambemAssina()
+        {
+            string entrada = Apoio.CriarPdf(2), primeira = Apoio.Temporario(".pdf"), segunda = Apoio.Temporario(".pdf");
+
+            iTextClass.SignPdfNovo(Apoio.Certificado(), entrada, primeira, null, false, true, 0, Anexo);
+            iTextClass.SignPdfNovo(Apoio.Certificado(), primeira, segunda, null, false, true, 1, Anexo);
+            AssinaturasValidas(segunda, 2);
+        }
+
+        [Fact]
         public void SignPdfChaveNovo_EscreveAChaveNaPaginaDeAssinaturas()
         {
             string entrada = Apoio.CriarPdf(1), saida = Apoio.Temporario(".pdf");

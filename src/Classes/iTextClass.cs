@@ -98,7 +98,7 @@ namespace ZenmeZa.Classes
                         appearance.Layer2Text = apariencia.ToString();
                         // The signature box is 150 by 30 points in the lower-left corner, and it
                         // goes on the last page only.
-                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(20, 10, 170, 40), numeropaginas, "Assinatura");
+                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(20, 10, 170, 40), numeropaginas, "Assinatura_" + (reader.AcroFields.GetSignatureNames().Count + 1));
                     }
                         appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                         // Only the signer's own certificate is put in the chain. No CRL, OCSP or
@@ -253,8 +253,8 @@ namespace ZenmeZa.Classes
                             cb1.EndText();
                             appearance.Layer2Text = apariencia.ToString();
                             // SetVisibleSignature is called again on every pass with the same
-                            // field name and a rectangle in the same place.
-                            appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(20, 10, 170, 40), pageNum, "Assinatura");
+                            // field name, one per signer, and a rectangle in the same place.
+                            appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(20, 10, 170, 40), pageNum, "Assinatura_" + (assinaturas + 1));
                         }
                     }
                     else
