@@ -75,6 +75,8 @@ namespace ZenmeZa.Tests
         [Fact]
         public void AssinarCertificado_ComAChaveQuandoAEmpresaAExige()
         {
+            // Uma empresa sem logotipo.
+            Apoio.Sql("UPDATE TB_EMP_EMPRESA SET EMP_LOGOTIPO = NULL WHERE EMP_CNPJ = @p0", EmpresaB);
             string[] argumentos = { "assinar-certificado", Alfa, "senha456", EmpresaB, "3001", "301", Apoio.CertificadoPfx(), "teste" };
             Assert.Equal((1, "Chave de acesso inválida."), Saida(Apoio.Programa(argumentos)));
 

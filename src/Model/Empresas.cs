@@ -79,8 +79,8 @@ namespace ZenmeZa.Model
                 {
                     while (reader.Read())
                     {
-                        // A NULL EMP_LOGOTIPO arrives as DBNull, and this cast throws.
-                        imgEmpresa = (byte[])reader["EMP_LOGOTIPO"];
+                        // A NULL EMP_LOGOTIPO arrives as DBNull and gives null.
+                        imgEmpresa = reader["EMP_LOGOTIPO"] as byte[];
                     }
                 }
             }
