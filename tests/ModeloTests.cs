@@ -69,10 +69,12 @@ namespace ZenmeZa.Tests
             Assert.Equal("N", new ChaveAcessoUsuario().GetChave(EmpresaA, Alfa, "345678").USU01_VALIDO);
             Assert.Null(new ChaveAcessoUsuario().GetChave(EmpresaA, Alfa, "999999").USU_CODIGO);
 
-            var chave = new ChaveAcessoUsuario().GetChave(EmpresaA, Alfa, "567890");
+            // Uma instância serve a várias chamadas.
+            var chaves = new ChaveAcessoUsuario();
+            var chave = chaves.GetChave(EmpresaA, Alfa, "567890");
             Assert.Equal(("S", false), (chave.USU01_VALIDO, chave.USU01_STATUS));
-            new ChaveAcessoUsuario().AlterarStatus(EmpresaA, Alfa, "567890");
-            Assert.True(new ChaveAcessoUsuario().GetChave(EmpresaA, Alfa, "567890").USU01_STATUS);
+            chaves.AlterarStatus(EmpresaA, Alfa, "567890");
+            Assert.True(chaves.GetChave(EmpresaA, Alfa, "567890").USU01_STATUS);
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using ZenmeZa.Classes;
 namespace ZenmeZa.Model
 {
     /// <summary>
-    /// Base for model classes; each instance owns one unopened connection to SELVANOR.
+    /// Base for model classes; each instance owns an unopened connection to SELVANOR.
     /// </summary>
     public class DB
     {
@@ -13,7 +13,24 @@ namespace ZenmeZa.Model
         string User { get; set; }
         string Pwd { get; set; }
 
-        protected SqlConnection conexao;
+        SqlConnection conexaoAtual;
+
+        /// <summary>
+        /// The instance's connection. A method's using (conexao) disposes it, which clears its
+        /// connection string, so the next call gets a new one.
+        /// </summary>
+        protected SqlConnection conexao
+        {
+            get
+            {
+                if (conexaoAtual != null && conexaoAtual.ConnectionString == "")
+                {
+                    conexaoAtual = Criar();
+                }
+                return conexaoAtual;
+            }
+            set { conexaoAtual = value; }
+        }
 
         public DB()
         {

@@ -7,7 +7,7 @@ namespace ZenmeZa.Model
 {
     /// <summary>
     /// Each instance builds its own connection in the DB constructor; CheckAtualizacao disposes it,
-    /// so an instance serves one check only.
+    /// and DB gives the next check a new one.
     /// </summary>
     class Sistema: DB
     {
@@ -20,8 +20,8 @@ namespace ZenmeZa.Model
         public string CheckAtualizacao()
         {
             DateTime? DataAtu = null;
-            // The using block disposes conexao on exit, so a second call on the same instance
-            // cannot open it again.
+            // The using block disposes conexao on exit; a second call on the same instance gets a
+            // new one from DB.
             using (conexao)
             {
                 conexao.Open();

@@ -8,8 +8,7 @@ using ZenmeZa.ViewModel;
 namespace ZenmeZa.Servicos
 {
     /// <summary>
-    /// Os fluxos dos comandos do programa para um usuário logado. Cada chamada a uma classe do
-    /// modelo usa uma instância nova, pois o using (conexao) dela descarta a conexão.
+    /// Os fluxos dos comandos do programa para um usuário logado.
     /// </summary>
     internal class Comandos
     {
