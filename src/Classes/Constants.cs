@@ -39,8 +39,8 @@ namespace ZenmeZa.Classes
 
         public static string GetQRCodeURL(string data)
         {
-            // data is appended without URL encoding, so '&' or '#' inside it changes the query.
-            return "https://vendor.example/QRCodeService/qrcode.php?s=2&e=L&d=" + data;
+            // data is URL encoded, so '&' or '#' inside it stays part of the value.
+            return "https://vendor.example/QRCodeService/qrcode.php?s=2&e=L&d=" + System.Uri.EscapeDataString(data);
         }
     }
 }
