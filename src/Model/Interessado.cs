@@ -112,9 +112,9 @@ namespace ZenmeZa.Model
                 conexao.Open();
 
                 // ExecuteScalar returns null when there is no row, so null comes back rather than
-                // "". A NULL EMR_CPF arrives as DBNull and makes this cast throw. TOP 1 has no
+                // "". A NULL EMR_CPF arrives as DBNull and gives null too. TOP 1 has no
                 // ORDER BY, so with several signers the one returned is not fixed.
-                cpf = (string)cmd.ExecuteScalar();
+                cpf = cmd.ExecuteScalar() as string;
             }
 
             return cpf;
