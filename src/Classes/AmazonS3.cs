@@ -7,7 +7,7 @@ using Amazon.S3.Model;
 namespace ZenmeZa.Classes
 {
     /// <summary>
-    /// The static constructor picks credentials and bucket once per process, so ENVIROMENT changes
+    /// The static constructor picks credentials and bucket once per process, so ENVIRONMENT changes
     /// afterwards have no effect.
     /// </summary>
     public static class AmazonS3
@@ -22,7 +22,7 @@ namespace ZenmeZa.Classes
 
         static AmazonS3()
         {
-            if (Constants.ENVIROMENT == "PRODUCTION")
+            if (Constants.ENVIRONMENT == "PRODUCTION")
             {
                 User = Constants.s3_usr_prod;
                 Pwd = Constants.s3_pwd_prod;

@@ -16,7 +16,7 @@ namespace ZenmeZa.Classes
         /// <summary>
         /// The check elsewhere is an exact, case-sensitive comparison with "PRODUCTION".
         /// </summary>
-        public static string ENVIROMENT = "PRODUCTION";
+        public static string ENVIRONMENT = "PRODUCTION";
         public static string s3_usr_prod = "<S3_ACCESS_KEY_ID_PROD>";
         public static string s3_pwd_prod = "<S3_SECRET_ACCESS_KEY_PROD>";
         public static string s3_bucket_prod = "arquivos-sistemas";

@@ -6,9 +6,9 @@ namespace ZenmeZa.Model
     {
         public static string GetConnectionString()
         {
-            // Any ENVIROMENT value other than exactly "PRODUCTION", case included, selects the
+            // Any ENVIRONMENT value other than exactly "PRODUCTION", case included, selects the
             // development server.
-            var servidor = Constants.ENVIROMENT == "PRODUCTION" ?
+            var servidor = Constants.ENVIRONMENT == "PRODUCTION" ?
                             Constants.sql_serv_prod : Constants.sql_serv_desenv;
             var usuario = Constants.sql_usr;
             var senha = Constants.sql_pwd;

@@ -35,7 +35,7 @@ namespace ZenmeZa.Model
         public DB()
         {
             // Any value other than exactly "PRODUCTION" selects the development server.
-            Servidor = Constants.ENVIROMENT == "PRODUCTION" ?
+            Servidor = Constants.ENVIRONMENT == "PRODUCTION" ?
                         Constants.sql_serv_prod : Constants.sql_serv_desenv;
             User = Constants.sql_usr;
             Pwd = Constants.sql_pwd;
@@ -51,7 +51,7 @@ namespace ZenmeZa.Model
         /// </summary>
         public DB(string uid, string pwd)
         {
-            Servidor = Constants.ENVIROMENT == "PRODUCTION" ?
+            Servidor = Constants.ENVIRONMENT == "PRODUCTION" ?
                         Constants.sql_serv_prod : Constants.sql_serv_desenv;
             User = uid;
             Pwd = pwd;
