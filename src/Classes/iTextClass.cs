@@ -27,11 +27,11 @@ namespace ZenmeZa.Classes
                 string cnpj_cpf = ExtractCnpjCpfFromCN(ExtractCN(x509.Subject));
                 
 
-                string a = System.DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss zzz");
+                string data = System.DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss zzz");
                 System.Text.StringBuilder apariencia = new System.Text.StringBuilder();
                 apariencia.Append("Assinado com certificado digital de ").Append("\n");
                 apariencia.Append(ExtractCN(x509.Subject)).Append("\n");
-                apariencia.Append("Data: ").Append(a).Append("\n");
+                apariencia.Append("Data: ").Append(data).Append("\n");
                 apariencia.Append("Chave Anexo: ").Append(chave_anexo);
 
                 certificado = x509.SerialNumber+"|"+apariencia.ToString()+"|"+ cnpj_cpf;
@@ -164,8 +164,8 @@ namespace ZenmeZa.Classes
                 // GetTop(50) is 50 points below the top edge, because PDF y grows upward. On an
                 // 842-point-high page this is 792.
                 float top_page = rect.GetTop(50);//Realiza a troca da altura, já que o formato está invertido                
-                float larguraImg = 21;
-                Image gif = null;
+                float margem = 21;
+                Image logo = null;
 
                 try
                 {
@@ -199,9 +199,9 @@ namespace ZenmeZa.Classes
                     {
                         if (imagem != null)
                         {
-                            gif = Image.GetInstance(new MemoryStream(imagem));
-                            gif.SetAbsolutePosition(larguraImg, top_page - 50);
-                            gif.ScaleAbsolute(100, 70);
+                            logo = Image.GetInstance(new MemoryStream(imagem));
+                            logo.SetAbsolutePosition(margem, top_page - 50);
+                            logo.ScaleAbsolute(100, 70);
                         }
 
                         // The page count is raised before the page is inserted. That puts the new
@@ -212,31 +212,31 @@ namespace ZenmeZa.Classes
                         stamper.InsertPage(numeropaginas, rect);
                         PdfContentByte cb = stamper.GetOverContent(numeropaginas);                        
 
-                        if (gif != null)
+                        if (logo != null)
                         {
-                            cb.AddImage(gif);
+                            cb.AddImage(logo);
                         }
                         //----[Codigo qrcode]
                         Image image = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo.ANX_CHAVE, 100, 100, null).GetImage();
                         image.ScaleAbsolute(70f, 70f);
                         // This puts the QR code at the right margin, mirroring the 21-point left
                         // margin used by the logo. On a 595-point-wide page x is 504.
-                        image.SetAbsolutePosition(rect.Width - 21f - 70, top_page - 50);
+                        image.SetAbsolutePosition(rect.Width - margem - 70, top_page - 50);
                         cb.AddImage(image);
                         cb.BeginText();
                         cb.SetFontAndSize(bf, 14);
-                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Página de assinaturas do Anexo", (larguraImg + 101), top_page, 0);
-                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data do Anexo: " + anexo.ANX_DATA.ToString(), (larguraImg + 101), top_page - 20, 0);
-                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave do Anexo: " + anexo.ANX_CHAVE, (larguraImg + 101), top_page - 40, 0);
+                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Página de assinaturas do Anexo", (margem + 101), top_page, 0);
+                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data do Anexo: " + anexo.ANX_DATA.ToString(), (margem + 101), top_page - 20, 0);
+                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave do Anexo: " + anexo.ANX_CHAVE, (margem + 101), top_page - 40, 0);
                         cb.SetFontAndSize(bf, 10);
-                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, (larguraImg), top_page - 60, 0);
+                        cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, margem, top_page - 60, 0);
                         cb.EndText();
                         cb.SetColorStroke(custom);
                         // The line is drawn at height - 120, which is top_page - 70. That is the
                         // bottom of the 70-point logo and QR code, and it separates the header
                         // from the blocks.
-                        cb.MoveTo(larguraImg, rect.Height - 50 - 70);
-                        cb.LineTo(rect.Width - larguraImg, rect.Height - 50 - 70);
+                        cb.MoveTo(margem, rect.Height - 50 - 70);
+                        cb.LineTo(rect.Width - margem, rect.Height - 50 - 70);
                         cb.Stroke();
                     }
 
@@ -286,7 +286,7 @@ namespace ZenmeZa.Classes
                         appearance.Layer2Text = apariencia.ToString();
                         // This block always goes on the last page, which is the inserted signature
                         // page when nova_pagina is set.
-                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(larguraImg, (float)yAssinatura - alturaBloco, 290, (float)yAssinatura), numeropaginas, blockPageName);
+                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(margem, (float)yAssinatura - alturaBloco, 290, (float)yAssinatura), numeropaginas, blockPageName);
                     }
                     appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                     MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.Cms);
@@ -406,17 +406,17 @@ namespace ZenmeZa.Classes
 
                         //Calculo do Layout
                         float top_page = rect.GetTop(50);//Realiza a troca da altura, já que o formato está invertido                        
-                        float larguraImg = 21;
-                        Image gif = null;
+                        float margem = 21;
+                        Image logo = null;
 
 
                         if (nova_pagina == true)
                         {
                             if (imagem != null)
                             {
-                                gif = Image.GetInstance(new MemoryStream(imagem));
-                                gif.SetAbsolutePosition(larguraImg, top_page - 50);
-                                gif.ScaleAbsolute(100, 70);
+                                logo = Image.GetInstance(new MemoryStream(imagem));
+                                logo.SetAbsolutePosition(margem, top_page - 50);
+                                logo.ScaleAbsolute(100, 70);
                             }
 
                             numeropaginas++;
@@ -424,26 +424,26 @@ namespace ZenmeZa.Classes
                             stamper.InsertPage(numeropaginas, rect);
                             PdfContentByte cb = stamper.GetOverContent(numeropaginas);
 
-                            if (gif != null)
+                            if (logo != null)
                             {
-                                cb.AddImage(gif);
+                                cb.AddImage(logo);
                             }
                             //----[Codigo qrcode]
                             Image image = new BarcodeQRCode(Constants.url_validation + "?txtChave=" + anexo.ANX_CHAVE, 100, 100, null).GetImage();
                             image.ScaleAbsolute(70f, 70f);
-                            image.SetAbsolutePosition(rect.Width - 21f - 70, top_page - 50);
+                            image.SetAbsolutePosition(rect.Width - margem - 70, top_page - 50);
                             cb.AddImage(image);
                             cb.BeginText();
                             cb.SetFontAndSize(bf, 14);
-                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Página de assinaturas do Anexo", (larguraImg + 101), top_page, 0);
-                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data do Anexo: " + anexo.ANX_DATA.ToString(), (larguraImg + 101), top_page - 20, 0);
-                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave do Anexo: " + anexo.ANX_CHAVE, (larguraImg + 101), top_page - 40, 0);
+                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Página de assinaturas do Anexo", (margem + 101), top_page, 0);
+                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data do Anexo: " + anexo.ANX_DATA.ToString(), (margem + 101), top_page - 20, 0);
+                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave do Anexo: " + anexo.ANX_CHAVE, (margem + 101), top_page - 40, 0);
                             cb.SetFontAndSize(bf, 10);
-                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, (larguraImg), top_page - 60, 0);
+                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "O documento poderá ser validado no seguinte endereço: " + Constants.url_validation, margem, top_page - 60, 0);
                             cb.EndText();
                             cb.SetColorStroke(custom);
-                            cb.MoveTo(larguraImg, rect.Height - 50 - 70);
-                            cb.LineTo(rect.Width - larguraImg, rect.Height - 50 - 70);
+                            cb.MoveTo(margem, rect.Height - 50 - 70);
+                            cb.LineTo(rect.Width - margem, rect.Height - 50 - 70);
                             cb.Stroke();
                         }
 
@@ -493,14 +493,14 @@ namespace ZenmeZa.Classes
                             PdfContentByte cb = stamper.GetOverContent(numeropaginas);
                             cb.BeginText();
                             cb.SetFontAndSize(bf, 10);
-                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Assinado com chave de acesso de ", larguraImg, yAssinatura, 0);
-                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, usuario.USU_NOME + " " + usuario.USU_CODIGO, larguraImg, yAssinatura - 10, 0);
-                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave de Acesso: " + chave.USU01_CHAVE.ToString(), larguraImg, yAssinatura - 20, 0);
+                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Assinado com chave de acesso de ", margem, yAssinatura, 0);
+                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, usuario.USU_NOME + " " + usuario.USU_CODIGO, margem, yAssinatura - 10, 0);
+                            cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Chave de Acesso: " + chave.USU01_CHAVE.ToString(), margem, yAssinatura - 20, 0);
 
                             if (!dt_assinatura.HasValue)
-                                cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data da Assinatura: " + chave.USU01_DATA.ToString(), larguraImg, yAssinatura - 30, 0);
+                                cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data da Assinatura: " + chave.USU01_DATA.ToString(), margem, yAssinatura - 30, 0);
                             else
-                                cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data da Assinatura: " + dt_assinatura.ToString(), larguraImg, yAssinatura - 30, 0);
+                                cb.ShowTextAligned(PdfContentByte.ALIGN_LEFT, "Data da Assinatura: " + dt_assinatura.ToString(), margem, yAssinatura - 30, 0);
 
                             cb.EndText();
                             // Page numbers are added in this branch too. The count includes the
