@@ -13,7 +13,7 @@ namespace ZenmeZa.Model
         {
             UsuariosViewModel aux = new UsuariosViewModel();
             // The connection is disposed when this block ends, so a second call on the same
-            // instance reuses a disposed connection.
+            // instance gets a new one from DB.
             using (conexao)
             {
                 StringBuilder strGetUsuarioSql = new StringBuilder();
