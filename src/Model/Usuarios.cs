@@ -11,7 +11,7 @@ namespace ZenmeZa.Model
       
         public UsuariosViewModel GetUsuario(string usuario)
         {
-            UsuariosViewModel aux = new UsuariosViewModel();
+            UsuariosViewModel dadosUsuario = new UsuariosViewModel();
             // The connection is disposed when this block ends, so a second call on the same
             // instance gets a new one from DB.
             using (conexao)
@@ -29,13 +29,13 @@ namespace ZenmeZa.Model
                     // object keeps its default fields.
                     while (dataReader.Read())
                     {
-                        aux.USU_CODIGO = dataReader["USU_CODIGO"].ToString();
-                        aux.USU_NOME = dataReader["USU_NOME"].ToString();
+                        dadosUsuario.USU_CODIGO = dataReader["USU_CODIGO"].ToString();
+                        dadosUsuario.USU_NOME = dataReader["USU_NOME"].ToString();
                     }
                 }
             }
 
-            return aux;
+            return dadosUsuario;
         }
     }
 }
