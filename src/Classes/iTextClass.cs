@@ -278,7 +278,7 @@ namespace ZenmeZa.Classes
                         }
                         // The field name is made unique per slot, so appending a new signature
                         // does not clash with a field name already in the document.
-                        String blockPageName = "Assinatura_" + (assinaturas).ToString();
+                        String blockPageName = "Assinatura_" + assinaturas;
 
                         // Layer2Font sets how the appearance text is rendered, and the box is
                         // about 270 by 40 points. A larger font can overflow the box.
@@ -286,7 +286,7 @@ namespace ZenmeZa.Classes
                         appearance.Layer2Text = apariencia.ToString();
                         // This block always goes on the last page, which is the inserted signature
                         // page when nova_pagina is set.
-                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(margem, (float)yAssinatura - alturaBloco, 290, (float)yAssinatura), numeropaginas, blockPageName);
+                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(margem, yAssinatura - alturaBloco, 290, yAssinatura), numeropaginas, blockPageName);
                     }
                     appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                     MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.Cms);
@@ -573,7 +573,7 @@ namespace ZenmeZa.Classes
 
             if (Parts.Length == 2)
             {
-                return Parts[1].ToString();
+                return Parts[1];
             }
 
             return "";

@@ -130,13 +130,12 @@ namespace ZenmeZa.Model
             int nRetorno = 0;
 
             StringBuilder strSql = new StringBuilder();
-            SqlCommand cmd = new SqlCommand();
 
             using (conexao)
             {
                 strSql.Append("SELECT COUNT(*) AS NUMERO FROM TB_ANX04_ANEXOS_ASSINAR WHERE EMP_CNPJ = @EMP_CNPJ AND ANX_ID = @ANX_ID AND ANX04_TIPO = 'C' ");
 
-                cmd = new SqlCommand(strSql.ToString(), conexao);
+                SqlCommand cmd = new SqlCommand(strSql.ToString(), conexao);
 
                 //Parâmetros
                 cmd.Parameters.Add("@EMP_CNPJ", System.Data.SqlDbType.VarChar).Value
@@ -171,7 +170,6 @@ namespace ZenmeZa.Model
             int nRetorno = 0;
 
             StringBuilder strSql = new StringBuilder();
-            SqlCommand cmd = new SqlCommand();
 
             using (conexao)
             {
@@ -185,7 +183,7 @@ namespace ZenmeZa.Model
                 strSql.Append("WHERE ANX.EMP_CNPJ = @EMP_CNPJ AND ANX.ANX_ID = @ANX_ID AND ISNULL(ANX.ANX_TIPO_ASSIN, 0) <> 2 ");
                 strSql.Append("AND ANX04.ANX_ID IS NULL AND ANX05.FOR_CODIGO <> @FOR_CODIGO ");
 
-                cmd = new SqlCommand(strSql.ToString(), conexao);
+                SqlCommand cmd = new SqlCommand(strSql.ToString(), conexao);
 
                 //Parâmetros
                 cmd.Parameters.Add("@EMP_CNPJ", System.Data.SqlDbType.VarChar).Value

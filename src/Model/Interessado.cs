@@ -22,13 +22,12 @@ namespace ZenmeZa.Model
             int nRetorno = 0;
 
             StringBuilder strSql = new StringBuilder();
-            SqlCommand cmd = new SqlCommand();
 
             using (conexao)
             {
                 strSql.Append("SELECT COUNT(*) AS NUMERO FROM TB_PRI_PROCESSO_INTERESSADO WHERE EMP_CNPJ = @EMP_CNPJ AND PRC_NUMERO = @PRC_NUMERO AND FOR_CODIGO = @FOR_CODIGO ");
 
-                cmd = new SqlCommand(strSql.ToString(), conexao);
+                SqlCommand cmd = new SqlCommand(strSql.ToString(), conexao);
 
                 //Parâmetros
                 cmd.Parameters.Add("@EMP_CNPJ", System.Data.SqlDbType.VarChar).Value
@@ -61,13 +60,12 @@ namespace ZenmeZa.Model
             int nRetorno = 0;
 
             StringBuilder strSql = new StringBuilder();
-            SqlCommand cmd = new SqlCommand();
 
             using (conexao)
             {
                 strSql.Append("SELECT COUNT(*) AS NUMERO FROM TB_PRI_PROCESSO_INTERESSADO WHERE FOR_CODIGO = @FOR_CODIGO ");
 
-                cmd = new SqlCommand(strSql.ToString(), conexao);
+                SqlCommand cmd = new SqlCommand(strSql.ToString(), conexao);
 
                 //Parâmetros
                 cmd.Parameters.Add("@FOR_CODIGO", System.Data.SqlDbType.VarChar).Value
@@ -97,13 +95,12 @@ namespace ZenmeZa.Model
             string cpf = "";
 
             StringBuilder strSql = new StringBuilder();
-            SqlCommand cmd = new SqlCommand();
 
             using (conexao)
             {
                 strSql.Append("SELECT TOP 1 EMR_CPF FROM SELVANOR_SAC..TB_EMR_EMPRESA_REPRESENTANTE WHERE EMP_CODIGO = @EMP_CODIGO AND EMR_ASSINATURA = 'S' ");
 
-                cmd = new SqlCommand(strSql.ToString(), conexao);
+                SqlCommand cmd = new SqlCommand(strSql.ToString(), conexao);
 
                 //Parâmetros
                 cmd.Parameters.Add("@EMP_CODIGO", System.Data.SqlDbType.VarChar).Value

@@ -66,8 +66,7 @@ namespace ZenmeZa.Model
                 textQueryAtu.Append("SELECT COUNT(*) AS NUMERO FROM TB_VER_VERSAO WHERE SIS_CODIGO = @SIS_CODIGO ");
                 textQueryAtu.Append("AND VER_DATA > @VER_DATA AND VER_ATUALIZAR = 1 ");
                 
-                SqlCommand queryAtu = new SqlCommand();
-                queryAtu = new SqlCommand(textQueryAtu.ToString(), conexao);
+                SqlCommand queryAtu = new SqlCommand(textQueryAtu.ToString(), conexao);
                 queryAtu.Parameters.Add("@SIS_CODIGO", System.Data.SqlDbType.VarChar).Value = String.Format("{0}", Constants.sis_codigo);
                 // Without a known local release date, only mandatory releases dated after the
                 // current time count.
